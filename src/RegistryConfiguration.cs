@@ -1,0 +1,38 @@
+using Microsoft.Win32;
+
+namespace Obrotro.UpdateServices.UpdateAgent
+{
+    internal static class RegistryConfiguration
+    {
+        /// <summary>
+        /// Returns defValue when the key is missing, the value is absent, or the stored type is not
+        /// exactly T. A DWORD reads back as int, so asking for long gives the default.
+        /// </summary>
+        public static T GetSetting<T>(string keyName, string valueName, T defValue)
+        {
+            RegistryKey rk;
+            rk = Registry.LocalMachine.OpenSubKey(keyName);
+            if (rk != null)
+            {
+                var temp = rk.GetValue(valueName);
+                rk.Close();
+                if (temp is T)
+                {
+                    return ((T)temp);
+                }
+            }
+
+            return defValue;
+        }
+
+        /// <summary>
+        /// Creates the key under LocalMachine if it does not exist, so the process needs write
+        /// rights there.
+        /// </summary>
+        public static void SetSetting<T>(string keyName, string valueName, T value)
+        {
+            var key = Registry.LocalMachine.CreateSubKey(keyName, true);
+            key.SetValue(valueName, value);
+        }
+    }
+}
