@@ -200,7 +200,15 @@ namespace Obrotro.UpdateServices.UpdateAgent
             DirectoryInfo directoryInfo = Directory.CreateDirectory(baseDownloadPathFolder);
             if (directoryInfo != null)
             {
-                RestrictAccess(directoryInfo);
+                try
+                {
+                    RestrictAccess(directoryInfo);
+                }
+                catch (PlatformNotSupportedException ex)
+                {
+                    // A platform without Windows ACLs has nothing to restrict; the download goes on.
+                    CustomLogger.TraceWarn("RestrictAccess: " + ex.Message);
+                }
             }
 
             return baseDownloadPathFolder;
