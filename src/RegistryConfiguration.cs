@@ -27,12 +27,14 @@ namespace Obrotro.UpdateServices.UpdateAgent
 
         /// <summary>
         /// Creates the key under LocalMachine if it does not exist, so the process needs write
-        /// rights there.
+        /// rights there. The key is flushed at once, so a value set just before the process exits
+        /// (VusUpdateConfig.OnInstall) is kept.
         /// </summary>
         public static void SetSetting<T>(string keyName, string valueName, T value)
         {
             var key = Registry.LocalMachine.CreateSubKey(keyName, true);
             key.SetValue(valueName, value);
+            key.Flush();
         }
     }
 }
