@@ -36,7 +36,7 @@ leaf untrusted-signer "Obrotro Systems, Inc." untrusted-ca "$signing"
 leaf server localhost ca 'subjectAltName=DNS:localhost\nextendedKeyUsage=serverAuth\n'
 openssl x509 -in server.crt -outform DER -out server.cer
 openssl rsa -in server.key -outform PVK -pvk-none -out server.pvk 2>/dev/null
-openssl pkcs12 -export -in signer.crt -inkey signer.key -out signer.pfx -passout pass:standin
+openssl pkcs12 -export -in signer.crt -inkey signer.key -out signer.pfx -passout pass:standin -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
 cert-sync --user ca.crt >/dev/null
 cd ../files
 
@@ -72,7 +72,7 @@ schedule selfupdate agent-745 PluginPack 7.45.0.0 signer \
 schedule cert-untrusted vda-untrusted UpdateAgentService 2212.0.0.0 untrusted-signer "$vda"
 schedule cert-subject vda-subject UpdateAgentService 2212.0.0.0 other-signer "$vda"
 schedule bad-hash vda-bad-hash UpdateAgentService 2212.0.0.0 signer \
-  "[$(installer VDAWorkstationSetup_2212.exe 2212.0.0.0 VDAWorkstationSetup_2212.exe signer "$(sha256sum VDAServerSetup_2212.exe | cut -d' ' -f1)")]"
+  "[$(installer VDAWorkstationSetup_2212.exe 2212.0.0.0 VDAWorkstationSetup_2212.exe signer "$(sha256sum Obrotro.UpdateServices.SelfUpdate.exe | cut -d' ' -f1)")]"
 # The package list altered after signing: one version no longer matches the signature.
 sed 's/"PackageVersion":"2212.0.0.0"/"PackageVersion":"2212.0.0.9"/' ../schedules/vda.json | sed 's/"UpgradeId":"vda-2212"/"UpgradeId":"vda-tampered"/' > ../schedules/tampered.json
 

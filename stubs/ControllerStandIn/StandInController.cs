@@ -30,7 +30,7 @@ namespace ControllerStandIn
         public int Status { get; set; }
     }
 
-    public class StandInController
+    public class StandInController : IDisposable
     {
         private readonly Dictionary<string, string> m_options;
         private readonly Dictionary<string, Guid> m_machineIds = new Dictionary<string, Guid>();
@@ -86,7 +86,7 @@ namespace ControllerStandIn
             });
         }
 
-        public void Stop() => m_listener.Close();
+        public void Dispose() => m_listener.Close();
 
         /// <summary>
         /// The calls recorded so far, oldest first.

@@ -10,7 +10,7 @@ using Microsoft.Win32;
 
 static class SeedMachine
 {
-    static void Main(string[] args)
+    internal static void Main(string[] args)
     {
         // The account domain's V value ends with the three sub-authorities of S-1-5-21-1111111111-2222222222-3333333333.
         var v = new byte[48];
