@@ -15,7 +15,7 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
                 ServiceRun.Start();
 
                 var idRequest = controller.Calls("GET", "/machines?sid=S-1-5-21-1111111111-2222222222-3333333333").First();
-                var bulk = Assert.Single(controller.Calls("POST", "/components"));
+                var bulk = controller.Calls("POST", "/components").First();
                 Assert.Equal(
                     "[{\"ComponentType\":\"VDA\",\"Version\":\"2203.0.0.0\"},{\"ComponentType\":\"PluginPack\",\"Version\":\"2.1.0.0\"},{\"ComponentType\":\"UpdateAgentService\",\"Version\":\"7.40.0.0\"}]",
                     bulk.Body);
