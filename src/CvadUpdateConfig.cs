@@ -321,14 +321,15 @@ namespace Obrotro.UpdateServices.UpdateAgent
         private static (string downloadLink, string downloadFile, string downloadFileName, bool customerSpecifiedDownloadLocationUsed) GetDownloadInfo(UpgradeInfo upgradeInfo, Installer installer, string productType)
         {
             string customerSpecifiedLocation = null;
-            // A server URI is used only for "TS". In every other case the workstation URI is used
-            // if it is set, including "TS" without a server URI.
+            // A server URI is used only for "TS", and a workstation URI only for the other types.
+            // "TS" without a server URI downloads the server package from the default location.
             if (productType.Equals("TS", StringComparison.InvariantCulture)
                 && !string.IsNullOrEmpty(upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaServerUri))
             {
                 customerSpecifiedLocation = upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaServerUri;
             }
-            else if (!string.IsNullOrEmpty(upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaWorkstationUri))
+            else if (!productType.Equals("TS", StringComparison.InvariantCulture)
+                && !string.IsNullOrEmpty(upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaWorkstationUri))
             {
                 customerSpecifiedLocation = upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaWorkstationUri;
             }

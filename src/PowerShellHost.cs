@@ -53,7 +53,8 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 try
                 {
                     // Detect if PowerShell is installed
-                    return Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell") != null;
+                    using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell"))
+                        return key != null;
                 }
                 catch (Exception ex)
                 {
@@ -231,30 +232,32 @@ namespace Obrotro.UpdateServices.UpdateAgent
         /// </summary>
         public Collection<PSObject> Run(string command, List<string> parameters, out string errorMsg)
         {
-            // This overload and the one below take no lock, unlike ExecutePSScript and
-            // ExecutePSCommand.
-            errorMsg = string.Empty;
-
-            // Reset for good measure (counter-part to an updated overload)
-            Powershell.Commands.Clear();
-            Powershell.Streams.ClearStreams();
-
-            Powershell.AddScript(command);
-
-            // It's fine to provide a null value; no parameters will be added to the command
-            if (parameters != null)
+            // Thread safety
+            lock (Powershell)
             {
-                foreach (string param in parameters)
-                    Powershell.AddParameter(param);
-            }
+                errorMsg = string.Empty;
 
-            Collection<PSObject> results = Powershell.Invoke();
-            errorMsg = GetLastError();
-            if (!string.IsNullOrEmpty(errorMsg))
-            {
-                CustomLogger.TraceError("PowerShell error: " + errorMsg);
+                // Reset for good measure (counter-part to an updated overload)
+                Powershell.Commands.Clear();
+                Powershell.Streams.ClearStreams();
+
+                Powershell.AddScript(command);
+
+                // It's fine to provide a null value; no parameters will be added to the command
+                if (parameters != null)
+                {
+                    foreach (string param in parameters)
+                        Powershell.AddParameter(param);
+                }
+
+                Collection<PSObject> results = Powershell.Invoke();
+                errorMsg = GetLastError();
+                if (!string.IsNullOrEmpty(errorMsg))
+                {
+                    CustomLogger.TraceError("PowerShell error: " + errorMsg);
+                }
+                return results;
             }
-            return results;
         }
 
         /// <summary>
@@ -268,21 +271,25 @@ namespace Obrotro.UpdateServices.UpdateAgent
         /// <returns>A collection of PSObjects with the script execution results</returns>
         public Collection<PSObject> Run(Action<PowerShell> scriptBuilderAction, out string errorMsg)
         {
-            errorMsg = string.Empty;
-
-            // Reset for good measure (counter-part to an updated overload)
-            Powershell.Commands.Clear();
-            Powershell.Streams.ClearStreams();
-
-            scriptBuilderAction.Invoke(Powershell);
-
-            Collection<PSObject> results = Powershell.Invoke();
-            errorMsg = GetLastError();
-            if (!string.IsNullOrEmpty(errorMsg))
+            // Thread safety
+            lock (Powershell)
             {
-                CustomLogger.TraceError("PowerShell error: " + errorMsg);
+                errorMsg = string.Empty;
+
+                // Reset for good measure (counter-part to an updated overload)
+                Powershell.Commands.Clear();
+                Powershell.Streams.ClearStreams();
+
+                scriptBuilderAction.Invoke(Powershell);
+
+                Collection<PSObject> results = Powershell.Invoke();
+                errorMsg = GetLastError();
+                if (!string.IsNullOrEmpty(errorMsg))
+                {
+                    CustomLogger.TraceError("PowerShell error: " + errorMsg);
+                }
+                return results;
             }
-            return results;
         }
 
         /// <summary>
@@ -296,15 +303,10 @@ namespace Obrotro.UpdateServices.UpdateAgent
         public string RunScalar(string command, string[] parameters, out string errorMsg)
         {
             string output = string.Empty;
-            // Out-String goes first, so it is added as a parameter to the script command rather
-            // than as a separate pipeline stage.
             List<string> paramList = new List<string>();
 
             // Automatically convert to string if requested
-            if (parameters == null || !parameters.Contains("Out-String", StringComparer.OrdinalIgnoreCase))
-            {
-                paramList.Add("Out-String");
-            }
+            bool outString = parameters == null || !parameters.Contains("Out-String", StringComparer.OrdinalIgnoreCase);
 
             if (parameters != null)
             {
@@ -312,7 +314,14 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 paramList.AddRange(parameters);
             }
 
-            Collection<PSObject> outputResults = Run(command, paramList, out errorMsg);
+            // Out-String follows the script and its parameters as a pipeline stage of its own.
+            Collection<PSObject> outputResults = Run(ps =>
+            {
+                ps.AddScript(command);
+                paramList.ForEach(param => ps.AddParameter(param));
+                if (outString)
+                    ps.AddCommand("Out-String");
+            }, out errorMsg);
 
             if (outputResults != null)
             {

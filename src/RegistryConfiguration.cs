@@ -32,9 +32,11 @@ namespace Obrotro.UpdateServices.UpdateAgent
         /// </summary>
         public static void SetSetting<T>(string keyName, string valueName, T value)
         {
-            var key = Registry.LocalMachine.CreateSubKey(keyName, true);
-            key.SetValue(valueName, value);
-            key.Flush();
+            using (var key = Registry.LocalMachine.CreateSubKey(keyName, true))
+            {
+                key.SetValue(valueName, value);
+                key.Flush();
+            }
         }
     }
 }

@@ -197,10 +197,10 @@ namespace Obrotro.UpdateServices.UpdateAgent
 
             //Trying to acquire both locks..
             //This is to play it safe with just one timer thread, because we cannot refresh the keys when Updater/Reporter APIs are
-            // being called..
-            lock (m_timerLockReporter)
+            // being called.. The updater lock goes first, as in RunUpdater, which takes the reporter lock inside it.
+            lock (m_timerLockUpdater)
             {
-                lock (m_timerLockUpdater)
+                lock (m_timerLockReporter)
                 {
                     CustomLogger.TraceVerb("OnTimerTickKeydataRefresher reporter and updater lock acquired. Refreshing Keydata.json");
                     RefreshKeys();

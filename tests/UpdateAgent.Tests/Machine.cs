@@ -89,14 +89,46 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
     internal sealed class MemoryTrace : ITraceProvider
     {
         private readonly List<string> m_lines = new List<string>();
+        private readonly ManualResetEventSlim m_paused = new ManualResetEventSlim();
+        private readonly ManualResetEventSlim m_resume = new ManualResetEventSlim();
+        private string m_pauseAt;
 
         public void Write(string moduleName, TraceLevel level, string message)
         {
+            bool pause;
             lock (m_lines)
             {
                 m_lines.Add(level + " " + message);
+                pause = m_pauseAt != null && message.Contains(m_pauseAt);
+                if (pause)
+                {
+                    m_pauseAt = null;
+                }
+            }
+
+            if (pause)
+            {
+                m_paused.Set();
+                m_resume.Wait();
             }
         }
+
+        /// <summary>
+        /// The next thread that traces a line holding text waits there until Resume.
+        /// </summary>
+        public void PauseAt(string text)
+        {
+            m_paused.Reset();
+            m_resume.Reset();
+            lock (m_lines)
+            {
+                m_pauseAt = text;
+            }
+        }
+
+        public void WaitForPause() => Assert.True(m_paused.Wait(TimeSpan.FromSeconds(60)), "Timed out waiting for the pause");
+
+        public void Resume() => m_resume.Set();
 
         public int Count(string text)
         {
@@ -194,15 +226,23 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
         public static ServiceRun Start()
         {
             int ticks = Machine.Trace.Count("OnTimerTickUpdater Checking for Updates");
-            var service = new UpdateAgentService();
-            typeof(ServiceBase).GetMethod("OnStart", Hidden).Invoke(service, new object[] { new string[0] });
-            var run = new ServiceRun((UpdateAgent)typeof(UpdateAgentService).GetField("_UpdateAgent", Hidden).GetValue(service));
+            var run = Begin();
             Machine.WaitFor(() => Machine.Trace.Count("OnTimerTickUpdater Checking for Updates") > ticks, "the first tick");
             lock (typeof(UpdateAgent).GetField("m_timerLockUpdater", Hidden).GetValue(run.Agent))
             {
             }
 
             return run;
+        }
+
+        /// <summary>
+        /// A service start; returns at once, while the updater's first tick runs.
+        /// </summary>
+        public static ServiceRun Begin()
+        {
+            var service = new UpdateAgentService();
+            typeof(ServiceBase).GetMethod("OnStart", Hidden).Invoke(service, new object[] { new string[0] });
+            return new ServiceRun((UpdateAgent)typeof(UpdateAgentService).GetField("_UpdateAgent", Hidden).GetValue(service));
         }
 
         public void Tick() => Invoke("OnTimerTickUpdater");

@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Obrotro.UpdateServices.UpdateAgent.Model;
 using Xunit;
 
@@ -79,6 +81,24 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
                 run.Tick();
 
                 Assert.Equal("standin-key-2", controller.StandIn.Calls().Last().Headers["ApiKey"]);
+            }
+        }
+
+        [Fact]
+        public void KeyRefresh_DuringTheFirstTick_WaitsForItAndBothEnd()
+        {
+            using (new Controller())
+            {
+                // The first tick holds the updater lock and has not yet taken the reporter lock.
+                Machine.Trace.PauseAt("Reporting Versions once from RunUpdater");
+                var run = ServiceRun.Begin();
+                Machine.Trace.WaitForPause();
+                var refresher = new Thread(run.RefreshKeys) { IsBackground = true };
+                refresher.Start();
+                Thread.Sleep(500);
+                Machine.Trace.Resume();
+
+                Assert.True(refresher.Join(TimeSpan.FromSeconds(20)), "the key refresh and the first tick wait on each other");
             }
         }
     }

@@ -36,7 +36,7 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
         }
 
         [Fact]
-        public void VdaUpgrade_FromACustomerUncPath_RunsTheSetupAsServerVdi()
+        public void VdaUpgrade_FromACustomerUncPath_RunsTheSetupAsServerVdi_WhileAServerDownloadsItsOwnSetup()
         {
             using (var controller = new Controller(serverVdi: "1"))
             {
@@ -49,6 +49,16 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
                 ServiceRun.Start();
 
                 Assert.Equal(new[] { "Succeeded: Upgrade completed successfully or is already up to date" }, controller.Statuses());
+            }
+
+            // The customer location names a workstation setup only: a server takes the server setup from the default location.
+            using (var controller = new Controller(productType: "TS"))
+            {
+                controller.Serve("vda-unc");
+                ServiceRun.Start();
+
+                Assert.Single(controller.Calls("GET", "/files/VDAServerSetup_2212.exe?sv="));
+                Assert.EndsWith("VDAServerSetup_2212.exe" + Switches + "/components VDA exit code 0", Machine.Lines(SetupLog).Last());
             }
         }
 
