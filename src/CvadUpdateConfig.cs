@@ -323,13 +323,14 @@ namespace Obrotro.UpdateServices.UpdateAgent
             string customerSpecifiedLocation = null;
             // A server URI is used only for "TS", and a workstation URI only for the other types.
             // "TS" without a server URI downloads the server package from the default location.
-            if (productType.Equals("TS", StringComparison.InvariantCulture)
-                && !string.IsNullOrEmpty(upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaServerUri))
+            if (productType.Equals("TS", StringComparison.InvariantCulture))
             {
-                customerSpecifiedLocation = upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaServerUri;
+                if (!string.IsNullOrEmpty(upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaServerUri))
+                {
+                    customerSpecifiedLocation = upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaServerUri;
+                }
             }
-            else if (!productType.Equals("TS", StringComparison.InvariantCulture)
-                && !string.IsNullOrEmpty(upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaWorkstationUri))
+            else if (!string.IsNullOrEmpty(upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaWorkstationUri))
             {
                 customerSpecifiedLocation = upgradeInfo.VDAPackageInfo.InstallerCustomerLocations?.VdaWorkstationUri;
             }

@@ -303,22 +303,16 @@ namespace Obrotro.UpdateServices.UpdateAgent
         public string RunScalar(string command, string[] parameters, out string errorMsg)
         {
             string output = string.Empty;
-            List<string> paramList = new List<string>();
 
             // Automatically convert to string if requested
             bool outString = parameters == null || !parameters.Contains("Out-String", StringComparer.OrdinalIgnoreCase);
-
-            if (parameters != null)
-            {
-                // Add the command parameters, if specified
-                paramList.AddRange(parameters);
-            }
 
             // Out-String follows the script and its parameters as a pipeline stage of its own.
             Collection<PSObject> outputResults = Run(ps =>
             {
                 ps.AddScript(command);
-                paramList.ForEach(param => ps.AddParameter(param));
+                foreach (string param in parameters ?? new string[0])
+                    ps.AddParameter(param);
                 if (outString)
                     ps.AddCommand("Out-String");
             }, out errorMsg);

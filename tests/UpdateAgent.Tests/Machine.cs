@@ -28,7 +28,7 @@ namespace Obrotro.UpdateServices.UpdateAgent.Tests
     {
         public static readonly string Temp = Path.Combine(Path.GetTempPath(), "updateagent-tests-" + Process.GetCurrentProcess().Id);
         public static readonly string Run = FindRun();
-        public static readonly string InstallLogs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro", "Update Services", "InstallLogs");
+        public static readonly string InstallLogs = Utils.LogParser.LogDirectory;
         public static readonly MemoryTrace Trace = new MemoryTrace();
         private static int s_port = 18000;
 
