@@ -22,8 +22,12 @@ done
 cd run/pki
 root() { openssl req -x509 -newkey rsa:2048 -nodes -keyout "$1.key" -out "$1.crt" -days 3650 -subj "/CN=$2" \
   -addext basicConstraints=critical,CA:TRUE -addext keyUsage=critical,keyCertSign,cRLSign 2>/dev/null; }
+# Bytes of a key's private exponent. Mono's RSA cannot use a key whose exponent is shorter than its
+# modulus (about one key in 256): its HttpListener drops the handshake. Such a key is made again.
+exponent_bytes() { openssl rsa -in "$1" -noout -text 2>/dev/null | sed -n '/^privateExponent:/,/^prime1:/p' | grep '^ ' | tr -d ' \n' | tr ':' '\n' | grep -c .; }
 leaf() { # name, common name, issuer, extensions
-  openssl req -newkey rsa:2048 -nodes -keyout "$1.key" -out "$1.csr" -subj "/CN=$2/O=Stand-in" 2>/dev/null
+  until openssl genrsa -out "$1.key" 2048 2>/dev/null && [ "$(exponent_bytes "$1.key")" -ge 256 ]; do :; done
+  openssl req -new -key "$1.key" -out "$1.csr" -subj "/CN=$2/O=Stand-in" 2>/dev/null
   printf "$4" > "$1.ext"
   openssl x509 -req -in "$1.csr" -CA "$3.crt" -CAkey "$3.key" -CAcreateserial -out "$1.crt" -days 825 -extfile "$1.ext" 2>/dev/null
 }
