@@ -420,7 +420,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                         // Check Signer & Package Metadata signature
                         var x509 = new System.Security.Cryptography.X509Certificates.X509Certificate2
                                 (Convert.FromBase64String(upgradeInfo.PublicKeyCert));
-                        var (isCertificateValid, CertValidationFailureType) = MetadataValidation.VerifyCertificate(x509);
+                        var (isCertificateValid, certValidationFailureType) = MetadataValidation.VerifyCertificate(x509);
                         CustomLogger.TraceInfo($"Public Key Certificate Validation Response: {isCertificateValid}");
                         // The certificate is checked before the package metadata, because the
                         // metadata signature is verified against this same certificate.
@@ -449,7 +449,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                             }
                         } else
                         {
-                            var traceString = "Public Key Certificate Validation has failed. Failure type: " + CertValidationFailureType?.ToString();
+                            var traceString = "Public Key Certificate Validation has failed. Failure type: " + certValidationFailureType?.ToString();
                             CustomLogger.TraceError(traceString);
 
                             State = UpdateAgentState.Idle.ToString();
@@ -458,11 +458,11 @@ namespace Obrotro.UpdateServices.UpdateAgent
                             // Only a chain failure gets a message that points the administrator to
                             // required URLs. Subject failures and any other failure type,
                             // including a null type, get fixed text.
-                            var msg = (CertValidationFailureType) switch
+                            var msg = certValidationFailureType switch
                             {
-                                (CertificateValidationFailureType.Chain) => "Unable to perform upgrade validation checks. See https://docs.example/en-us/daas/s-0040.html. If the issue persists after you add the required URLs, contact Obrotro Technical Support.",
-                                (CertificateValidationFailureType.Subject) => "Public key certificate validation failed (subject validation)",
-                                (_) => "Public key certificate validation failed (unknown failure)"
+                                CertificateValidationFailureType.Chain => "Unable to perform upgrade validation checks. See https://docs.example/en-us/daas/s-0040.html. If the issue persists after you add the required URLs, contact Obrotro Technical Support.",
+                                CertificateValidationFailureType.Subject => "Public key certificate validation failed (subject validation)",
+                                _ => "Public key certificate validation failed (unknown failure)"
                             };
                             ReportStatus(upgradeInfo.UpgradeId, Model.MachineScheduleState.ValidationError, msg);
                             return;
