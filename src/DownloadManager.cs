@@ -226,7 +226,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
             if (directorySecurity != null)
             {
                 // Canonicalizing is tried only when the current order is not already canonical.
-                isCanonicalized = (directorySecurity.AreAccessRulesCanonical || CanonicalizeDacl(directorySecurity));
+                isCanonicalized = directorySecurity.AreAccessRulesCanonical || CanonicalizeDacl(directorySecurity);
             }
             else
             {
@@ -239,8 +239,8 @@ namespace Obrotro.UpdateServices.UpdateAgent
             {
                 CustomLogger.TraceInfo("DACL are in Canonical Order. Granting Permissions to LocalSystem/NT Authroity System and Administrator");
                 //allow system all access
-                SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-                FileSystemAccessRule systemFileSystemAccessRule = new FileSystemAccessRule(everyone, FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.InheritOnly, AccessControlType.Allow);
+                SecurityIdentifier systemSID = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+                FileSystemAccessRule systemFileSystemAccessRule = new FileSystemAccessRule(systemSID, FileSystemRights.FullControl, InheritanceFlags.None, PropagationFlags.InheritOnly, AccessControlType.Allow);
                 directorySecurity.AddAccessRule(systemFileSystemAccessRule);
 
                 //full permission for administrators
