@@ -163,7 +163,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
             }
 
             // Whole minutes are rounded for each file, so a download that takes 20 seconds adds 0.
-            var totalUploadTimeInMinutes = 0;
+            var totalDownloadTimeInMinutes = 0;
 
             foreach (var packageInfo in vpi.Installers)
             {
@@ -185,7 +185,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                                 Path.Combine(manager.UpgradeInfo.ComponentType.ToString(),
                                     manager.UpgradeInfo.ReleaseVersion), packageInfo.PackageName)
                             .GetAwaiter().GetResult();
-                    totalUploadTimeInMinutes += Convert.ToInt32(DateTime.UtcNow.Subtract(startDateTime).TotalMinutes);
+                    totalDownloadTimeInMinutes += Convert.ToInt32(DateTime.UtcNow.Subtract(startDateTime).TotalMinutes);
 
                     CustomLogger.TraceInfo("Download completed: " + downloadedPath, nameof(OnDownloadAndValidate));
                     CustomLogger.EventLogManager.DetectedInfo("Obrotro VDA Upgrade Agent Service",
