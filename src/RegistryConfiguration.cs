@@ -10,15 +10,14 @@ namespace Obrotro.UpdateServices.UpdateAgent
         /// </summary>
         public static T GetSetting<T>(string keyName, string valueName, T defValue)
         {
-            RegistryKey rk;
-            rk = Registry.LocalMachine.OpenSubKey(keyName);
+            RegistryKey rk = Registry.LocalMachine.OpenSubKey(keyName);
             if (rk != null)
             {
-                var temp = rk.GetValue(valueName);
+                var value = rk.GetValue(valueName);
                 rk.Close();
-                if (temp is T)
+                if (value is T)
                 {
-                    return ((T)temp);
+                    return (T)value;
                 }
             }
 
