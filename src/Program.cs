@@ -26,14 +26,14 @@ namespace Obrotro.UpdateServices.UpdateAgent
             {
                 // A missing LogToFile setting makes Equals throw on null, which the empty catch
                 // absorbs, so logging simply stays off.
-                if ((ConfigurationManager.AppSettings["LogToFile"]).Equals("1"))
+                if (ConfigurationManager.AppSettings["LogToFile"].Equals("1"))
                 {
                     string logDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Obrotro", "Update Services", "Logs");
                     Directory.CreateDirectory(logDirectory);
                     string logPath = Path.Combine(logDirectory, "VdaUpdateServiceLogs.csv");
                     // The file name is fixed with a .csv extension, so the CSV provider is always
                     // chosen here; the LogFileProvider branch is for other extensions.
-                    ITraceProvider tp = Path.GetExtension(logPath).Equals(".csv", StringComparison.OrdinalIgnoreCase) ? CsvProvider.Create(Path.GetFileNameWithoutExtension(logPath), logPath, true) : (ITraceProvider)LogFileProvider.Create(Path.GetFileNameWithoutExtension(logPath), logPath, true);
+                    ITraceProvider tp = Path.GetExtension(logPath).Equals(".csv", StringComparison.OrdinalIgnoreCase) ? CsvProvider.Create(Path.GetFileNameWithoutExtension(logPath), logPath, true) : LogFileProvider.Create(Path.GetFileNameWithoutExtension(logPath), logPath, true);
 
                     // Every provider lookup returns the same instance regardless of the requested
                     // type or module name.
