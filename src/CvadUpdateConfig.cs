@@ -130,7 +130,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                 // Takes the first package whose name starts with the prefix. The match is
                 // case-sensitive, and only the package that matches the product type below is
                 // used.
-                var vdasetup = vdaPackageInfo.Installers.FirstOrDefault(i => i.PackageName.StartsWith("VDAWorkstationSetup", StringComparison.InvariantCulture));
+                var vdaWorkstationSetup = vdaPackageInfo.Installers.FirstOrDefault(i => i.PackageName.StartsWith("VDAWorkstationSetup", StringComparison.InvariantCulture));
                 var vdaServerSetup = vdaPackageInfo.Installers.FirstOrDefault(i => i.PackageName.StartsWith("VDAServerSetup", StringComparison.InvariantCulture));
 
                 string productType = VersionHelper.GetRegistryKeyValue<string>(@"HKEY_LOCAL_MACHINE\SOFTWARE\Obrotro\Install\HDX", "ProductType", string.Empty);
@@ -144,7 +144,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
                     }
                     else if (productType.Equals("WS", StringComparison.InvariantCulture))
                     {
-                        installerDetails = vdasetup;
+                        installerDetails = vdaWorkstationSetup;
                     }
                 }
                 if (installerDetails == null)

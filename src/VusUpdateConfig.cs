@@ -115,7 +115,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
         /// <param name="manager">Instance of the installation manager.</param>
         public void OnDownloadAndValidate(IInstallManager manager)
         {
-            VDAPackageInfo vpi = null;
+            VDAPackageInfo vdaPackageInfo = null;
             if (manager == null)
             {
                 CustomLogger.TraceError("Null installation manager parameter.", nameof(OnDownloadAndValidate));
@@ -128,9 +128,9 @@ namespace Obrotro.UpdateServices.UpdateAgent
             {
                 // Any exception in the name check, including a null UpgradeInfo or Installers, is
                 // caught below and reported as ValidationFailure instead of escaping.
-                vpi = manager.UpgradeInfo.VDAPackageInfo;
+                vdaPackageInfo = manager.UpgradeInfo.VDAPackageInfo;
 
-                foreach (var installer in vpi.Installers)
+                foreach (var installer in vdaPackageInfo.Installers)
                 {
                     // Names are checked before any download, so an unexpected package name
                     // prevents the download of every package in the list.
@@ -165,7 +165,7 @@ namespace Obrotro.UpdateServices.UpdateAgent
             // Whole minutes are rounded for each file, so a download that takes 20 seconds adds 0.
             var totalDownloadTimeInMinutes = 0;
 
-            foreach (var packageInfo in vpi.Installers)
+            foreach (var packageInfo in vdaPackageInfo.Installers)
             {
                 var downloadedPath = string.Empty;
                 try
